@@ -1,0 +1,8 @@
+namespace IntunePlugin
+{
+    /// <summary>
+    /// Reports Message with call back
+    /// </summary>
+    /// <param name="message">The message.</param>
+    public delegate void ReportMessageCallBack(string message);
+}

@@ -1,0 +1,13 @@
+namespace IntunePlugin.Lob.Intunewin.Extractor
+{
+    public class IntuneWinPackage
+    {
+        public string IntuneWinFilePath { get; set; }
+
+        public string IntuneWinExtractedPath { get; set; }
+
+        public string FileEncryptionInfoJson { get; set; }
+
+        public ApplicationInfo IntuneApplicationInfo { get; set; }
+    }
+}

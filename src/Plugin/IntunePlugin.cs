@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using IntunePlugin.Authentication;
+using Flexera.PatchPublisher.Core.Model.Metadata;
+using Flexera.PatchPublisher.Core.Model.SPS;
+using Flexera.PatchPublisher.Plugin.Core;
+using IntunePlugin.Converter;
+using IntunePlugin.GraphApi;
+using IntunePlugin.Lob;
+using IntunePlugin.PublishClient;
+using Microsoft.Graph;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Serialization;
+using Flexera.PatchPublisher.Logging;
+using Flexera.PatchPublisher.Core.Model.Intune;
+using IntunePlugin.Extensions;
+using IntuneWinConverter;
+
+namespace IntunePlugin.PublishClient
+{
+    public class IntunePublishClient
+    {
+        private readonly GraphApiClient client;
+        private readonly IntuneDeploymentData intuneDeploymentData;
+        public List<IntuneAssignmentsModel> assignmentConnectionsList;
+        public List<AdditionalPackage> additionalPackagesList;
+
+        public IntunePublishClient(IntuneDeploymentData intuneDeploymentData)
+        {
+            var context = new GraphApiAuthContext(intuneDeploymentData);
+            var authClient = new GraphApiAuthClient(WriteLog);
+            var response = AsyncExecutor.RunSync(() => authClient.GetAccessTokenAsync(context));
+            AuthResponse authResponse = response.Cast<AuthResponse>();
+            this.client = new GraphApiClient(authResponse?.AuthToken, new MessageContext(new ReportMessageCallBack(WriteLog)));
+            this.intuneDeploymentData = intuneDeploymentData;
+        }
+
+        public PublishAppResponse PublishPackage(string svmJsonData, string sourceFile, string extension)
+        {
+            assignmentConnectionsList = new List<IntuneAssignmentsModel>();
+            additionalPackagesList = new List<AdditionalPackage>();
+            var jsonBuilder = new IntuneJsonBuilder(svmJsonData);
+            var package = jsonBuilder.GetIntuneJson(sourceFile, extension);
+            package.Category = intuneDeploymentData.AppCategory;
+            assignmentConnectionsList = jsonBuilder._svmData.AssignmentConnections;
+            additionalPackagesList = jsonBuilder._svmData.AdditionalPackages;
+            var fileName = jsonBuilder._svmData.ApplicationName;
+            var response = AsyncExecutor.RunSync(() => client.PublishLobApplicationAsync(package, assignmentConnectionsList, additionalPackagesList, fileName, intuneDeploymentData));
+            return response.Cast<PublishAppResponse>();
+        }
+
+        public HttpResponseMessage ApprovePackage(string svmJsonData, List<IntuneAssignmentsModel> assignmentConnectionsList)
+        {
+            Logging.Logger.Info("Started approving application to Intune server.");
+            var response = AsyncExecutor.RunSync(() => client.ApproveLobApplicationAsync(svmJsonData, assignmentConnectionsList));
+            return response;
+        }
+
+        private void WriteLog(string message)
+        {
+            Logging.Logger.Info(message);
+        }
+    }
+}

@@ -1,0 +1,41 @@
+namespace IntunePlugin.Converter
+{
+    using System;
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
+
+    internal static class JsonHelper
+    {
+        internal static T GetJsonData<T>(string packageJson, string jsonNode = "")
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(jsonNode))
+                {
+                    return JsonConvert.DeserializeObject<T>(packageJson);
+                }
+
+                var jsonData = JObject.Parse(packageJson);
+                var nodeValue = jsonData.GetValue(jsonNode);
+                var specificNodeValue = nodeValue.ToObject<T>();
+                return specificNodeValue;
+            }
+            catch (Exception)
+            {
+                return default;
+            }
+        }
+
+        internal static SvmData GetSvmData(string svmJson)
+        {
+            try
+            {
+                return JsonHelper.GetJsonData<SvmData>(svmJson);
+            }
+            catch (Exception)
+            {
+                return new SvmData();
+            }
+        }
+    }
+}
