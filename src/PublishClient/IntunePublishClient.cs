@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Graph;
 using System.Linq;
-using Flexera.PatchPublisher.Core.Model.Metadata;
 using IntunePlugin.Extensions;
 using IntunePlugin.GraphApi;
 

@@ -11,8 +11,8 @@ using IntunePlugin.GraphApi;
 using Microsoft.Graph;
 using IntunePlugin.Extensions;
 using Newtonsoft.Json;
-using Flexera.PatchPublisher.Logging;
-using Flexera.PatchPublisher.Core.Model.Intune;
+using Welrotec.PatchPublisher.Logging;
+using Welrotec.PatchPublisher.Core.Model.Intune;
 using IntuneWinPublish.AzureStorage;
 
 namespace IntunePlugin.Lob
@@ -211,7 +211,7 @@ namespace IntunePlugin.Lob
                 if (!response.IsSuccessStatusCode)
                 {
                     var responseString = await response.Content.ReadAsStringAsync();
-                    Flexera.PatchPublisher.Logging.Logging.Logger.Error($"Package approval failed with status: {response.StatusCode}");
+                    Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"Package approval failed with status: {response.StatusCode}");
 
                     response = new HttpResponseMessage(response.StatusCode)
                     {
@@ -220,7 +220,7 @@ namespace IntunePlugin.Lob
                 }
                 else
                 {
-                    Flexera.PatchPublisher.Logging.Logging.Logger.Info($"Package approval successful with status: {response.StatusCode}");
+                    Welrotec.PatchPublisher.Logging.Logging.Logger.Info($"Package approval successful with status: {response.StatusCode}");
                 }
 
                 return response;
@@ -228,7 +228,7 @@ namespace IntunePlugin.Lob
             catch (HttpRequestException httpEx)
             {
                 var error = httpEx.Message;
-                Flexera.PatchPublisher.Logging.Logging.Logger.Error($"HTTP Request Exception: {error}");
+                Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"HTTP Request Exception: {error}");
 
                 if (error.Contains("ResourceNotFound"))
                 {
@@ -247,7 +247,7 @@ namespace IntunePlugin.Lob
             }
             catch (ServiceException ex)
             {
-                Flexera.PatchPublisher.Logging.Logging.Logger.Error($"Graph API Exception: {ex.Message}");
+                Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"Graph API Exception: {ex.Message}");
 
                 if (ex.Error != null && ex.Error.Code == "ResourceNotFound")
                 {
@@ -264,7 +264,7 @@ namespace IntunePlugin.Lob
             }
             catch (Exception ex)
             {
-                Flexera.PatchPublisher.Logging.Logging.Logger.Error($"An error occurred: {ex.Message}");
+                Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"An error occurred: {ex.Message}");
                 return response;
             }
         }

@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Serialization;
-using static AdminStudio.Logger.Logging;
+using static Welrotec.PatchPublisher.Logging.Logging;
 
 namespace IntunePlugin.Lob.Intunewin.Extractor
 {
@@ -21,7 +21,7 @@ namespace IntunePlugin.Lob.Intunewin.Extractor
                 ZipFile.ExtractToDirectory(sourcePackagePath, intuneWinPackage.IntuneWinExtractedPath);
 
                 intuneWinPackage.IntuneWinFilePath = Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "*.intunewin", SearchOption.AllDirectories).FirstOrDefault();
-                var detectionXmlFile = Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "detection.xml", SearchOption.AllDirectories).FirstOrDefault();
+                var detectionXmlFile = Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "Detection.xml", SearchOption.AllDirectories).FirstOrDefault();
                 ApplicationInfo applicationInfo;
                 using (StreamReader stream = new StreamReader(detectionXmlFile))
                 {
@@ -38,7 +38,7 @@ namespace IntunePlugin.Lob.Intunewin.Extractor
             }
             catch (Exception ex)
             {
-                logger.Error($"Failed to extract the intune win package.{ex}");
+                Logger.Error($"Failed to extract the intune win package.{ex}");
                 throw new Exception("Failed to extract the intune win package.");
             }
             return intuneWinPackage;

@@ -1,3 +1,5 @@
+using IntunePlugin.Lob.Intunewin.Extractor;
+
 namespace IntunePlugin.Lob.Win32.Extractor
 {
     public class IntuneWinPackage
