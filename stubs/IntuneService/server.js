@@ -197,6 +197,8 @@ async function handleGraph(req, res, url, raw) {
   if (rest === 'GET /assignments') return send(res, 200, { value: app.assignments });
   if (rest === 'POST /assignments') {
     const a = Object.assign({ id: crypto.randomUUID() }, body());
+    if (/groupAssignmentTarget$/i.test((a.target || {})['@odata.type']) && !a.target.groupId)
+      throw new HttpError(400, 'BadRequest', 'A group assignment target needs a groupId.');
     app.assignments.push(a);
     return send(res, 201, a);
   }

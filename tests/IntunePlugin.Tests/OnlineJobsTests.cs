@@ -111,6 +111,20 @@ namespace IntunePlugin.Tests
         }
 
         [Fact]
+        public async Task PublishThatFailsAfterCreatingTheAppRemovesIt()
+        {
+            var svm = SvmDataConverterTests.SvmJson();
+            svm["package_name"] = "Rolled back " + Guid.NewGuid();
+            svm["assignment_connections"] = JArray.FromObject(new[] { new IntuneAssignmentsModel { GroupIncludeExclude = 1 } });
+
+            var response = new IntunePublishClient(Settings()).PublishPackage(svm.ToString(), SvmDataConverterTests.SourceFile(), ".exe");
+
+            Assert.False(response.Success);
+            Assert.Contains("A group assignment target needs a groupId.", response.ErrorMessage);
+            Assert.DoesNotContain((await GetAsync("mobileApps"))["value"], a => (string)a["displayName"] == (string)svm["package_name"]);
+        }
+
+        [Fact]
         public async Task ApproveAssignsAPublishedAppAndReportsAnUnknownOne()
         {
             var client = new IntunePublishClient(Settings());
