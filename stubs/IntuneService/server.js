@@ -47,21 +47,6 @@ function parseJson(raw) {
 }
 
 // ---------- Sign-in ----------
-function openIdConfig(tenant) {
-  const base = `${LOGIN}/${tenant}`;
-  return {
-    issuer: `${base}/v2.0`,
-    authorization_endpoint: `${base}/oauth2/v2.0/authorize`,
-    token_endpoint: `${base}/oauth2/v2.0/token`,
-    jwks_uri: `${LOGIN}/${tenant}/discovery/v2.0/keys`,
-    response_types_supported: ['code', 'id_token', 'code id_token', 'id_token token'],
-    subject_types_supported: ['pairwise'],
-    id_token_signing_alg_values_supported: ['RS256'],
-    token_endpoint_auth_methods_supported: ['client_secret_post', 'private_key_jwt', 'client_secret_basic'],
-    tenant_region_scope: 'EU',
-  };
-}
-
 function handleLogin(req, res, url, raw) {
   const p = url.pathname;
   let m;
@@ -78,8 +63,6 @@ function handleLogin(req, res, url, raw) {
         aliases: ['login.microsoftonline.com', 'login.windows.net'] }],
     });
   }
-  if (req.method === 'GET' && (m = /^\/([^/]+)(?:\/v2\.0)?\/\.well-known\/openid-configuration$/.exec(p)))
-    return send(res, 200, openIdConfig(m[1]));
   if (req.method === 'POST' && (m = /^\/([^/]+)\/oauth2\/v2\.0\/token$/.exec(p))) {
     const form = new URLSearchParams(raw);
     const tenant = decodeURIComponent(m[1]), clientId = form.get('client_id') || '';
@@ -194,7 +177,6 @@ async function handleGraph(req, res, url, raw) {
     if (!app.categories.includes(catId)) app.categories.push(catId);
     return send(res, 204);
   }
-  if (rest === 'GET /assignments') return send(res, 200, { value: app.assignments });
   if (rest === 'POST /assignments') {
     const a = Object.assign({ id: crypto.randomUUID() }, body());
     if (/groupAssignmentTarget$/i.test((a.target || {})['@odata.type']) && !a.target.groupId)
@@ -210,8 +192,7 @@ async function handleGraph(req, res, url, raw) {
   }
   if (!(m = /^(POST|GET) \/microsoft\.graph\.\w+\/contentVersions(?:\/([^/]+)(\/.*)?)?$/.exec(rest)))
     throw new HttpError(404, 'BadRequest', `Resource not found for the segment '${p}'.`);
-  if (!m[2]) {
-    if (m[1] === 'GET') return send(res, 200, { value: app.versions.map(v => ({ id: v.id })) });
+  if (!m[2] && m[1] === 'POST') {
     const version = { id: String(app.versions.length + 1), files: new Map() };
     app.versions.push(version);
     return send(res, 201, { id: version.id });
@@ -219,7 +200,6 @@ async function handleGraph(req, res, url, raw) {
   const version = app.versions.find(v => v.id === m[2]);
   if (!version) throw notFound(`contentVersion '${m[2]}'`);
   const sub = `${m[1]} ${m[3] || ''}`;
-  if (sub === 'GET ') return send(res, 200, { id: version.id });
   if (sub === 'POST /files') {
     const b = body(), id = crypto.randomUUID(), sas = await sasUrl(id);
     const file = { id, name: b.name, size: b.size, sizeEncrypted: b.sizeEncrypted, manifest: b.manifest,
