@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using IntunePlugin.Authentication;
 using IntunePlugin.GraphApi;
+using IntunePlugin.Lob;
 using IntunePlugin.PublishClient;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
@@ -137,6 +138,26 @@ namespace IntunePlugin.Tests
             var unknown = client.ApprovePackage("00000000-0000-0000-0000-000000000000", assignments);
             Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
             Assert.Contains("ResourceNotFound", await unknown.Content.ReadAsStringAsync());
+
+            var timedOut = await new LobApplicationPublishClient(new TimedOutGraphClient(), new MessageContext(message => { }))
+                .AssignMobileAppAsync(_published.Response.AppId, assignments, "token");
+            Assert.Equal(HttpStatusCode.InternalServerError, timedOut.StatusCode);
+        }
+
+        /// <summary>
+        /// A Graph client whose requests time out, which HttpClient reports as a TaskCanceledException.
+        /// </summary>
+        private class TimedOutGraphClient : IGraphServiceClient, IHttpProvider
+        {
+            public IAuthenticationProvider AuthenticationProvider => null;
+
+            public IHttpProvider HttpProvider => this;
+
+            public IDeviceAppManagementRequestBuilder DeviceAppManagement => null;
+
+            public ISerializer Serializer => null;
+
+            public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request) => throw new TaskCanceledException();
         }
 
         [Fact]

@@ -38,6 +38,16 @@ namespace IntunePlugin.Tests
             });
         }
 
+        /// <summary>
+        /// A package from the vendor's catalogue, whose scripts also look for its registry entry and version.
+        /// </summary>
+        private static void Redmond(JObject svm)
+        {
+            svm["product_source"] = "Redmond";
+            svm["registry_name"] = "Test App";
+            svm["registry_version"] = "10.0";
+        }
+
         internal static string SourceFile(string fileName = "setup.exe")
         {
             var folder = System.IO.Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
@@ -99,6 +109,9 @@ namespace IntunePlugin.Tests
             Assert.Contains("$paths = @(\"$env:ProgramFiles\\Test App\\app.exe\")", Decode(detection));
             Assert.Contains("$maximum_version = \"2.0\"", Decode(detection));
             Assert.Contains("if($fileExists){", Decode(detection));
+
+            Assert.Contains("[version]$_.DisplayVersion -lt [version]\"10.0\"", Decode(Convert(Redmond).Rules.Single()));
+            Assert.Contains("[version]$_.DisplayVersion -lt [version]\"10.0\"", Decode(Convert(Redmond, ".msi", "app.msi").Rules.Single()));
         }
 
         [Fact]
@@ -137,6 +150,9 @@ namespace IntunePlugin.Tests
             var script = Decode(app.Rules.Single(r => r.RuleType == Win32LobAppRuleType.detection));
             Assert.Contains("\"Applicable for uninstall\"", script);
             Assert.Contains("Write-Host \"package applicable for uninstall\"", script);
+
+            var redmond = Convert(svm => { Redmond(svm); svm["assignment_connections"] = new JArray(JObject.FromObject(new { Intent = 2 })); });
+            Assert.Contains("[version]$_.DisplayVersion -le [version]\"10.0\"", Decode(redmond.Rules.Single()));
         }
     }
 }

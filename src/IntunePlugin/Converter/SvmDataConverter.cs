@@ -621,7 +621,7 @@ namespace IntunePlugin.Converter
             sb.Append("return $regEntryExists" + Environment.NewLine);
             sb.Append("}" + Environment.NewLine);
             sb.Append("$apps = Get-ItemProperty $reg_path -ErrorAction SilentlyContinue | Where-Object {" + Environment.NewLine);
-            sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and $_.DisplayVersion -lt \"" + registryVersion + "\"" + Environment.NewLine);
+            sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and [version]$_.DisplayVersion -lt [version]\"" + registryVersion + "\"" + Environment.NewLine);
             sb.Append("}" + Environment.NewLine);
             sb.Append("if ($apps) {" + Environment.NewLine);
             sb.Append("$regEntryExists = 2" + Environment.NewLine);
@@ -786,7 +786,7 @@ namespace IntunePlugin.Converter
             }
             else
             {
-                sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and $_.DisplayVersion -le \"" + registryVersion + "\"" + Environment.NewLine);
+                sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and [version]$_.DisplayVersion -le [version]\"" + registryVersion + "\"" + Environment.NewLine);
             }
 
             sb.Append("}" + Environment.NewLine);
@@ -832,7 +832,7 @@ namespace IntunePlugin.Converter
             sb.Append(Environment.NewLine);
 
             sb.Append("$apps = Get-ItemProperty $rpath -ErrorAction SilentlyContinue | Where-Object {" + Environment.NewLine);
-            sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and $_.DisplayVersion -lt [version]\"" + registryVersion + "\"" + Environment.NewLine);
+            sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and [version]$_.DisplayVersion -lt [version]\"" + registryVersion + "\"" + Environment.NewLine);
             sb.Append("}" + Environment.NewLine);
             sb.Append("if ($apps) {" + Environment.NewLine);
             sb.Append(Environment.NewLine);

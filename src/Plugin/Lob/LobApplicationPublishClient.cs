@@ -265,7 +265,10 @@ namespace IntunePlugin.Lob
             catch (Exception ex)
             {
                 Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"An error occurred: {ex.Message}");
-                return response;
+                return new HttpResponseMessage(HttpStatusCode.InternalServerError)
+                {
+                    Content = new StringContent($"An error occurred: {ex.Message}")
+                };
             }
         }
 
