@@ -210,7 +210,7 @@ namespace IntunePlugin.Converter
         private IEnumerable<Win32LobAppRule> GetRules(SvmData svmData, string sourceFile, string rootSourceFolder, string extension)
         {
             var isRequiredIntent = false;
-            var isApplicableIntent = false;
+            var isUninstallIntent = false;
             var isAvailableIntent = false;
 
             var rules = new List<Win32LobAppRule>();
@@ -310,7 +310,7 @@ namespace IntunePlugin.Converter
                         }
                         else if (intuneAssignmentsModel.Intent == 2)
                         {
-                            isApplicableIntent = true;
+                            isUninstallIntent = true;
                         }
                     }
                 }
@@ -320,23 +320,23 @@ namespace IntunePlugin.Converter
                     svmData.AlwaysInstallable = isAvailableIntent;
                 }
 
-                if (svmData.ProductSource == Redmond && svmData.AlwaysInstallable && !isApplicableIntent)
+                if (svmData.ProductSource == Redmond && svmData.AlwaysInstallable && !isUninstallIntent)
                 {
                     if (!string.IsNullOrEmpty(svmData.ProductCode))
                     {
-                        sw.WriteLine(GetProductCodeBlock(svmData.ProductCode, isApplicableIntent) + Environment.NewLine);
+                        sw.WriteLine(GetProductCodeBlock(svmData.ProductCode, isUninstallIntent) + Environment.NewLine);
                     }
 
-                    sw.WriteLine(GetRegistryCodeBlock(svmData.RegistryName, svmData.RegistryVersion, svmData.RegistryPath, isApplicableIntent) + Environment.NewLine);
+                    sw.WriteLine(GetRegistryCodeBlock(svmData.RegistryName, svmData.RegistryVersion, svmData.RegistryPath, isUninstallIntent) + Environment.NewLine);
                 }
 
                 if (svmData.ProductSource == Redmond)
                 {
-                    if ((Path.GetExtension(svmData.ApplicationName)?.Equals(Msi,StringComparison.OrdinalIgnoreCase)??false) && !svmData.AlwaysInstallable && !isApplicableIntent)
+                    if ((Path.GetExtension(svmData.ApplicationName)?.Equals(Msi,StringComparison.OrdinalIgnoreCase)??false) && !svmData.AlwaysInstallable && !isUninstallIntent)
                     {
                         if (!string.IsNullOrEmpty(svmData.ProductCode))
                         {
-                            sw.WriteLine(GetProductCodeBlock(svmData.ProductCode, isApplicableIntent) + Environment.NewLine);
+                            sw.WriteLine(GetProductCodeBlock(svmData.ProductCode, isUninstallIntent) + Environment.NewLine);
                         }
 
                         sw.WriteLine(GetRegistryCodeBlockMsiUpdate(svmData.RegistryName, svmData.RegistryVersion) + Environment.NewLine);
@@ -345,7 +345,7 @@ namespace IntunePlugin.Converter
 
                 sw.WriteLine(GetCSIDLBlock() + Environment.NewLine);
 
-                if (svmData.AlwaysInstallable && !isApplicableIntent)
+                if (svmData.AlwaysInstallable && !isUninstallIntent)
                 {
                     sw.WriteLine(Environment.NewLine + GetFileVersion() + Environment.NewLine);
                     sw.WriteLine(GetAlwaysInstallScript() + Environment.NewLine);
@@ -355,7 +355,7 @@ namespace IntunePlugin.Converter
                     sw.WriteLine(Environment.NewLine + GetFileVersion() + Environment.NewLine);
                     sw.WriteLine(GetAlwaysInstallScript() + Environment.NewLine);
                 }
-                else if (isApplicableIntent)
+                else if (isUninstallIntent)
                 {
                     WriteDetectionUninstallScript(sw, productCondition, registryCondition, pathValues, svmData);
                 }
@@ -735,7 +735,7 @@ namespace IntunePlugin.Converter
             return svmData.InstallCommandLine;
         }
 
-        private static string GetProductCodeBlock(string productCode, bool uninstallTrue)
+        private static string GetProductCodeBlock(string productCode, bool isUninstall)
         {
             var sb = new StringBuilder();
             sb.Append("############################# CHECK USING PRODUCT CODE BLOCK ########################" + Environment.NewLine);
@@ -751,7 +751,7 @@ namespace IntunePlugin.Converter
             sb.Append("$app = Get-ItemProperty $ppath -ErrorAction SilentlyContinue" + Environment.NewLine);
 
             sb.Append("Write-Host \"PRODUCT CODE:Package with Product Code '$ProductCode' is installed. $ppath\"" + Environment.NewLine);
-            if (uninstallTrue)
+            if (isUninstall)
             {
                 sb.Append("Write-Host \"Eligible for uninstall\"" + Environment.NewLine);
             }
@@ -772,7 +772,7 @@ namespace IntunePlugin.Converter
 
 
 
-        private static string GetRegistryCodeBlock(string registryName, string registryVersion, string registryPath, bool uninstallTrue)
+        private static string GetRegistryCodeBlock(string registryName, string registryVersion, string registryPath, bool isUninstall)
         {
             var sb = new StringBuilder();
             sb.Append("################################################# REGISTRY BLOCK######################################################" + Environment.NewLine);
@@ -780,7 +780,7 @@ namespace IntunePlugin.Converter
             sb.Append("{" + Environment.NewLine);
             sb.Append("$reg_path = \"" + registryPath + "\"" + Environment.NewLine);
             sb.Append("$apps = Get-ItemProperty $reg_path -ErrorAction SilentlyContinue | Where-Object {" + Environment.NewLine);
-            if (!uninstallTrue)
+            if (!isUninstall)
             {
                 sb.Append("$_.DisplayName -like \"*" + registryName + "*\" -and $_.DisplayVersion -eq \"" + registryVersion + "\"" + Environment.NewLine);
             }
@@ -793,7 +793,7 @@ namespace IntunePlugin.Converter
             sb.Append("if ($apps) {" + Environment.NewLine);
             sb.Append("$DoInstall = 0" + Environment.NewLine);
 
-            if (uninstallTrue)
+            if (isUninstall)
             {
                 sb.Append("Write-Host \"Eligible for uninstall\"" + Environment.NewLine);
             }

@@ -12,14 +12,14 @@ namespace IntunePlugin.Extensions
     {
         public static IntuneDeploymentData ToIntuneDeploymentData(this IDistributionSystemData data)
         {
-            var json = JsonConvert.DeserializeObject<IntuneDistributionSystem>(data.Data);
-            json.ThrowIfNull("Unable to cast object.");
+            var distributionSystem = JsonConvert.DeserializeObject<IntuneDistributionSystem>(data.Data);
+            distributionSystem.ThrowIfNull("Unable to cast object.");
             return new IntuneDeploymentData
             {
-                ClientId = json.ClientId,
-                ClientSecret = json.ClientSecret,
-                TenantId = json.TenantId,
-                AppCategory = json.AppCategory
+                ClientId = distributionSystem.ClientId,
+                ClientSecret = distributionSystem.ClientSecret,
+                TenantId = distributionSystem.TenantId,
+                AppCategory = distributionSystem.AppCategory
             };
         }
 

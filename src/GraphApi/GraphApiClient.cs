@@ -44,11 +44,11 @@ namespace IntunePlugin.GraphApi
                 fileName, intuneDeploymentData);
         }
 
-        public async Task<HttpResponseMessage> ApproveLobApplicationAsync(string application,
+        public async Task<HttpResponseMessage> ApproveLobApplicationAsync(string applicationId,
             List<IntuneAssignmentsModel> assignmentConnectionsList)
         {
             Lob.LobApplicationPublishClient publishClient = new Lob.LobApplicationPublishClient(_client, _messageContext, null);
-            return await publishClient.AssignMobileAppAsync(application,  assignmentConnectionsList, _accessToken);
+            return await publishClient.AssignMobileAppAsync(applicationId,  assignmentConnectionsList, _accessToken);
         }
 
         public async Task<Response> DeleteApplicationAsync(string applicationId)

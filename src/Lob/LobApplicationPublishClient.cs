@@ -273,9 +273,9 @@ namespace IntunePlugin.Lob
         }
 
 
-        public DeviceAndAppManagementAssignmentTarget GetAssignmentTarget(int groupAll, string groupId, int includeExclude)
+        public DeviceAndAppManagementAssignmentTarget GetAssignmentTarget(int groupCategory, string groupId, int includeExclude)
         {
-            switch (groupAll)
+            switch (groupCategory)
             {
                 case 1:
                     {
@@ -330,10 +330,10 @@ namespace IntunePlugin.Lob
             await appCategoryPublishClient.AddApplicationCategoryAsync(uriBuilder, application.Id, appCategory);
         }
 
-        private async Task PostPublishCleanup(LobCreateAppContext contentFileContext)
+        private async Task PostPublishCleanup(LobCreateAppContext createAppContext)
         {
             Log("Cleaning up temporary resources.");
-            var extractedPath = contentFileContext?.IntuneWinPackageInfo?.IntuneWinExtractedPath;
+            var extractedPath = createAppContext?.IntuneWinPackageInfo?.IntuneWinExtractedPath;
             if (Directory.Exists(extractedPath))
             {
                 Directory.Delete(extractedPath, true);

@@ -50,10 +50,10 @@ namespace IntunePlugin.PublishClient
             return response.Cast<PublishAppResponse>();
         }
 
-        public HttpResponseMessage ApprovePackage(string svmJsonData, List<IntuneAssignmentsModel> assignmentConnectionsList)
+        public HttpResponseMessage ApprovePackage(string appId, List<IntuneAssignmentsModel> assignmentConnectionsList)
         {
             Logging.Logger.Info("Started approving application to Intune server.");
-            var response = AsyncExecutor.RunSync(() => client.ApproveLobApplicationAsync(svmJsonData, assignmentConnectionsList));
+            var response = AsyncExecutor.RunSync(() => client.ApproveLobApplicationAsync(appId, assignmentConnectionsList));
             return response;
         }
 
