@@ -44,7 +44,7 @@ namespace IntunePlugin.Authentication
         {
             try
             {
-                var authority = string.Format(CultureInfo.InvariantCulture, "https://login.microsoftonline.com/{0}", authContext.DeploymentData.TenantId);
+                var authority = string.Format(CultureInfo.InvariantCulture, Constants.AadInstance, authContext.DeploymentData.TenantId);
                 var context = TokenCacheExtensions.AddInMemoryTokenCache(Microsoft.Identity.Client.ConfidentialClientApplicationBuilder
                                                                             .Create(authContext.DeploymentData.ClientId)
                                                                             .WithClientSecret(authContext.DeploymentData.ClientSecret)

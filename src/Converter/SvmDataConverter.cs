@@ -239,11 +239,11 @@ namespace IntunePlugin.Converter
 
             if (rootSourceFolder != null)
             {
-                intunefolder = Path.Combine(Path.GetDirectoryName(rootSourceFolder), "Intune");
+                intunefolder = Path.Combine(Path.GetDirectoryName(rootSourceFolder), Constants.INTUNEFOLDER);
             }
             else
             {
-                intunefolder = Path.Combine(Path.GetDirectoryName(sourceFile), "Intune");
+                intunefolder = Path.Combine(Path.GetDirectoryName(sourceFile), Constants.INTUNEFOLDER);
             }
 
             if (!Directory.Exists(intunefolder))
@@ -252,7 +252,7 @@ namespace IntunePlugin.Converter
             }
 
             //Name the file name same as msi file name
-            var ps1FilePath = Path.Combine(intunefolder, Path.GetFileNameWithoutExtension(sourceFile) + ".ps1");
+            var ps1FilePath = Path.Combine(intunefolder, Path.GetFileNameWithoutExtension(sourceFile) + Constants.PS1FILEEXTENSION);
 
             if(File.Exists(ps1FilePath))
             {
@@ -720,13 +720,13 @@ namespace IntunePlugin.Converter
                 return "sps.exe " + svmData.InstallCommandLine;
             }
 
-            if (extension.Equals(Exe, StringComparison.OrdinalIgnoreCase) && !svmData.AdditionalPackages.Any() && !svmData.ApplicationName.EndsWith(".sfx.exe", StringComparison.OrdinalIgnoreCase))
+            if (extension.Equals(Exe, StringComparison.OrdinalIgnoreCase) && !svmData.AdditionalPackages.Any() && !svmData.ApplicationName.EndsWith(Constants.SFXEXEFILEEXTENSION, StringComparison.OrdinalIgnoreCase))
             {
                 return "\"" + svmData.ApplicationName + "\" " + svmData.InstallCommandLine;
             }
 
             if (extension.Equals(Exe, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(svmData.ExtractedFilepath)
-                && svmData.ApplicationName.EndsWith(".sfx.exe", StringComparison.OrdinalIgnoreCase))
+                && svmData.ApplicationName.EndsWith(Constants.SFXEXEFILEEXTENSION, StringComparison.OrdinalIgnoreCase))
             {
                 var layoutFilename = svmData.ExtractedFilepath.TrimStart('\\').Replace("extracted\\", "").Replace("\\\\", @"\");
                 return "\"" + layoutFilename + "\" " + svmData.InstallCommandLine;

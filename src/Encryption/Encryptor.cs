@@ -91,7 +91,7 @@ namespace IntunePlugin.Encryption
 
         private static byte[] Generate256BitsOfRandomEntropy()
         {
-            byte[] randomBytes = new byte[256 / 8];
+            byte[] randomBytes = new byte[Keysize / 8];
             using (var provider = new RNGCryptoServiceProvider())
             {
                 provider.GetBytes(randomBytes);

@@ -42,7 +42,7 @@ namespace IntunePlugin.Extensions
         {
             if (string.IsNullOrEmpty(property))
             {
-                throw new ArgumentNullException(propertyName + " is a mandatory property and cannot be empty");
+                throw new ArgumentNullException(propertyName + " " + Constants.MandatoryPropertyError);
             }
             return property;
         }

@@ -22,7 +22,7 @@ namespace IntunePlugin.GraphApi
 
         public GraphApiClient(string accessToken, MessageContext messageContext)
         {
-            _client = new GraphServiceClient("https://graph.microsoft.com/v1.0",
+            _client = new GraphServiceClient(Constants.BaseUri,
                 new DelegateAuthenticationProvider((requestMessage) => 
                 {
                     requestMessage.Headers.Authorization =

@@ -19,7 +19,7 @@ namespace IntunePlugin.GraphApi
             return BuildUri(
                 _deviceAppManagement.MobileApps[_entity.Id].RequestUrl,
                 ODataTypeWithoutSegment(),
-                "contentVersions");
+                UriConstants.ContentVersions);
         }
 
         public string BuildFilesUri(string contentVersionId)
@@ -27,7 +27,7 @@ namespace IntunePlugin.GraphApi
             return BuildUri(
                 BuildContentVersionUri(),
                 contentVersionId,
-                "files");
+                UriConstants.Files);
         }
 
         public string BuildFileUri(string contentVersionId, string fileId)
@@ -37,12 +37,12 @@ namespace IntunePlugin.GraphApi
 
         public string BuildFileCommitUri(string contentVersionId, string fileId)
         {
-            return BuildUri(BuildFileUri(contentVersionId, fileId), "commit");
+            return BuildUri(BuildFileUri(contentVersionId, fileId), UriConstants.Commit);
         }
 
         public string BuildFileRenewUploadUri(string contentVersionId, string fileId)
         {
-            return BuildUri(BuildFileUri(contentVersionId, fileId), "renewUpload");
+            return BuildUri(BuildFileUri(contentVersionId, fileId), UriConstants.RenewUpload);
         }
 
         public string BuildCategoryUri()
@@ -58,7 +58,7 @@ namespace IntunePlugin.GraphApi
         public string BuildAddAppCategoryUri(string appId)
         {
             return BuildUri(_deviceAppManagement.MobileApps[appId].Request().RequestUrl, 
-                "categories", "$ref");
+                UriConstants.Categories, UriConstants.Ref);
         }
 
         private static string BuildUri(params string[] uriSegments)

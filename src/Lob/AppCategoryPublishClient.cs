@@ -75,8 +75,8 @@ namespace IntunePlugin.Lob
             }
             catch (Exception)
             {
-                Log(string.Format($"Error occured while adding app category: {{0}}", existingCategory.DisplayName));
-                throw new Exception(string.Format($"Error occured while adding app category: {{0}}", existingCategory.DisplayName));
+                Log(string.Format(ErrorConstants.AddCategoryError, existingCategory.DisplayName));
+                throw new Exception(string.Format(ErrorConstants.AddCategoryError, existingCategory.DisplayName));
             }
         }
 

@@ -48,7 +48,7 @@ namespace IntunePlugin.Lob
                 throw new Exception("Failed to refresh Graph API token: " + authResult.ErrorMessage);
             }
 
-            _client = new GraphServiceClient("https://graph.microsoft.com/v1.0", new DelegateAuthenticationProvider(
+            _client = new GraphServiceClient(Constants.BaseUri, new DelegateAuthenticationProvider(
                 async (req) =>
                 {
                     req.Headers.Authorization = new AuthenticationHeaderValue("bearer", authResult.AuthToken);
@@ -103,7 +103,7 @@ namespace IntunePlugin.Lob
             //create content version
             var contentVersion = await this.CreateContentVersionAsync(uriBuilder.BuildContentVersionUri());
 
-            Log("Preparing the file to be published.");
+            Log(LogConstants.PrepareFilePublish);
             //Get Mobile App Content File and File Entry
             var mobileAppContentFileContext = AppContentFileCreator.GetMobileAppContentFile(application, createAppContext.IntuneWinPackageInfo);
 
@@ -186,7 +186,7 @@ namespace IntunePlugin.Lob
                 updatedMobileAppAssignment.Add(mobileAppAssignment);
             }
 
-            var requestUrl = $"https://graph.microsoft.com/v1.0/deviceAppManagement/mobileApps/{packageId}/assign";
+            var requestUrl = $"{Constants.BaseUri}/deviceAppManagement/mobileApps/{packageId}/assign";
 
             var requestBody = new
             {
@@ -332,7 +332,7 @@ namespace IntunePlugin.Lob
 
         private async Task PostPublishCleanup(LobCreateAppContext createAppContext)
         {
-            Log("Cleaning up temporary resources.");
+            Log(LogConstants.PostPublishCleanup);
             var extractedPath = createAppContext?.IntuneWinPackageInfo?.IntuneWinExtractedPath;
             if (Directory.Exists(extractedPath))
             {
@@ -343,7 +343,7 @@ namespace IntunePlugin.Lob
 
         private async Task UpdateContentVersionAsync(Entity createdApp, CreateAppCallBack createAppFunc, string contentVersionId)
         {
-            Log("Updating the published app with content version.");
+            Log(LogConstants.UpdateContentVersion);
             await _client.DeviceAppManagement.MobileApps[createdApp.Id].Request().UpdateAsync(createAppFunc(contentVersionId));
         }
 
@@ -354,25 +354,25 @@ namespace IntunePlugin.Lob
 
         private async Task UploadFileToAzureStorageAsync(string azureStorageUri, string tempFile, Func<Task<string>> renewSasUri = null)
         {
-            Log("Uploading file to azure storage.");
+            Log(LogConstants.UploadFileAzure);
             await AzureStorageClient.UploadFileToAzureStorageAsync(azureStorageUri, tempFile, renewSasUri);
         }
 
         private async Task CommitAppContentFileAsync(string fileCommitUri, string fileEncryptionJsonString)
         {
-            Log("Committing the file into Azure storage.");
+            Log(LogConstants.CommitFileAzure);
             await _client.PostJsonAsync<Entity>(fileCommitUri, fileEncryptionJsonString);
         }
 
         private async Task<Entity> CreateFileEntryAsync(MobileAppContentFile contentFile, string filesUri)
         {
-            Log("Creating file entry.");
+            Log(LogConstants.CreateNewFileEntry);
             return await _client.PostByteAsync<Entity>(filesUri, contentFile);
         }
 
         private async Task<Entity> CreateContentVersionAsync(string contentVersionUri)
         {
-            Log("Creating content version.");
+            Log(LogConstants.CreateNewContentVer);
             return await _client.PostStringAsync<Entity>(contentVersionUri, string.Empty);
         }
 
@@ -383,7 +383,7 @@ namespace IntunePlugin.Lob
             int attempts = 120;
             int waitTimeInSeconds = 5;
 
-            Log("Waiting for file entry to be created.");
+            Log(LogConstants.WaitForFileEntry);
 
             while (attempts > 0)
             {
@@ -399,14 +399,14 @@ namespace IntunePlugin.Lob
                 }
                 else
                 {
-                    throw new Exception($"File upload state is not success: {file.UploadState}");
+                    throw new Exception(string.Format(ErrorConstants.FileUploadStatusNot, file.UploadState));
                 }
             }
             if (attempts == 0)
             {
                 file = null;
             }
-            file.ThrowIfNull("File request did not complete in the allotted time.");
+            file.ThrowIfNull(ErrorConstants.FileReqNotComplete);
             return file;
         }
 

@@ -18,7 +18,7 @@ namespace IntuneWinPublish.AzureStorage
             var fileInfo = new FileInfo(filePath);
 
             // If file size is larger than 2 GB or larger than 100 MB, then need to upload using blocks.
-            if (fileInfo.Length > 2147483647 || fileInfo.Length > 104857600)
+            if (fileInfo.Length > int.MaxValue || fileInfo.Length > 104857600)
             {
                 return await UploadLargeFileAsync(azureStorageUri, filePath, renewSasUri);
             }

@@ -17,7 +17,7 @@ namespace IntunePlugin.Lob.Intunewin.Extractor
                 extractPath = Path.Combine(extractPath, Path.GetFileName(sourcePackagePath));
                 File.Copy(sourcePackagePath, extractPath);
 
-                intuneWinPackage.IntuneWinExtractedPath = Path.Combine(Path.GetDirectoryName(extractPath), "Extract");
+                intuneWinPackage.IntuneWinExtractedPath = Path.Combine(Path.GetDirectoryName(extractPath), Constants.ExtractDirectory);
                 ZipFile.ExtractToDirectory(sourcePackagePath, intuneWinPackage.IntuneWinExtractedPath);
 
                 intuneWinPackage.IntuneWinFilePath = Directory.GetFiles(intuneWinPackage.IntuneWinExtractedPath, "*.intunewin", SearchOption.AllDirectories).FirstOrDefault();
