@@ -68,8 +68,7 @@ namespace IntunePlugin.Authentication
         public async Task<Response> GetAccessTokenAsync(GraphApiAuthContext authContext)
         {
             authContext.ThrowIfNull(nameof(GraphApiAuthContext));
-            Response result = await this.GetAccessTokenUsingClientSecretAsync(authContext);
-            return result;
+            return await this.GetAccessTokenUsingClientSecretAsync(authContext);
         }
     }
 }

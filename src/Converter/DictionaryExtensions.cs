@@ -9,8 +9,7 @@ namespace IntunePlugin.Converter
         {
             try
             {
-                bool success = dictionary.TryGetValue(key, out string value);
-                return success ? value : string.Empty;
+                return dictionary.TryGetValue(key, out string value) ? value : string.Empty;
             }
             catch (Exception)
             {

@@ -12,8 +12,7 @@ namespace IntunePlugin.Converter
 
         public IntuneWin32MobileApp GetIntuneJson(string sourceFile, string extension)
         {
-            var svmDataConverter = new SvmDataConverter();
-            return svmDataConverter.GetIntunePublishData(_svmData, sourceFile, extension);
+            return new SvmDataConverter().GetIntunePublishData(_svmData, sourceFile, extension);
         }
     }
 }

@@ -15,10 +15,7 @@ namespace IntunePlugin.Converter
                     return JsonConvert.DeserializeObject<T>(packageJson);
                 }
 
-                var jsonData = JObject.Parse(packageJson);
-                var nodeValue = jsonData.GetValue(jsonNode);
-                var specificNodeValue = nodeValue.ToObject<T>();
-                return specificNodeValue;
+                return JObject.Parse(packageJson).GetValue(jsonNode).ToObject<T>();
             }
             catch (Exception)
             {

@@ -20,7 +20,6 @@ namespace IntunePlugin.Converter
         private const string Redmond = "Redmond";
         private const string Exe = ".exe";
         private const string Msi = ".msi";
-        private const bool True = true;
 
         /// <summary>
         /// Mapping csidl to filePath
@@ -159,8 +158,7 @@ namespace IntunePlugin.Converter
         /// <returns></returns>
         private string GetResolvedRegistryPath(string applicationUniqueId)
         {
-            var registryPath =  "HKLM:\\Software\\Galmevik\\Updates\\Installed\\" + applicationUniqueId;
-            return registryPath;
+            return "HKLM:\\Software\\Galmevik\\Updates\\Installed\\" + applicationUniqueId;
         }
 
         private static string GetResolvedWow64RegistryPath(string applicationUniqueId)
@@ -174,7 +172,7 @@ namespace IntunePlugin.Converter
         /// </summary>
         private IEnumerable<Win32LobAppReturnCode> GetReturnCodes()
         {
-            var returnCodes = new List<Win32LobAppReturnCode>
+            return new List<Win32LobAppReturnCode>
             {
                 new Win32LobAppReturnCode
                 {
@@ -203,8 +201,6 @@ namespace IntunePlugin.Converter
                     Type = Win32LobAppReturnCodeType.retry
                 }
             };
-
-            return returnCodes;
         }
 
         private IEnumerable<Win32LobAppRule> GetRules(SvmData svmData, string sourceFile, string rootSourceFolder, string extension)
@@ -599,8 +595,7 @@ namespace IntunePlugin.Converter
 
         public static string Base64Encode(string filePath)
         {
-            var encodedText = File.ReadAllText(filePath);
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(encodedText));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(File.ReadAllText(filePath)));
         }
 
         private static string GetRegEntry(string registryName, string registryVersion, string registryPath)

@@ -15,8 +15,7 @@ namespace IntunePlugin.Extensions
 
         public static Response ToErrorResponse<T>(this Exception e) where T : Response, new()
         {
-            string exceptionMessage = e.GetAllMessages();
-            return new T { Success = false, ErrorMessage = exceptionMessage };
+            return new T { Success = false, ErrorMessage = e.GetAllMessages() };
         }
 
         public static string GetAllMessages(this Exception ex)

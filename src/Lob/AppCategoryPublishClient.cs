@@ -22,8 +22,7 @@ namespace IntunePlugin.Lob
         public async Task<IEnumerable<MobileAppCategory>> GetAllAppCategoriesAsync()
         {
             var allCategories = await _client.DeviceAppManagement.MobileAppCategories.Request().GetAsync();
-            var collectedCategories = await allCategories.GetAllRecordsAsync();
-            return collectedCategories;
+            return await allCategories.GetAllRecordsAsync();
         }
 
         public bool IsAppCategoryExists(string appCategory)

@@ -206,12 +206,10 @@ namespace IntunePlugin.Lob
             {
                 response = await _client.HttpProvider.SendAsync(request);
 
-                var responseContent = await response.Content.ReadAsStringAsync();
-
                 if (!response.IsSuccessStatusCode)
                 {
                     var responseString = await response.Content.ReadAsStringAsync();
-                    Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"Package approval failed with status: {response.StatusCode}");
+                    Logging.Logger.Error($"Package approval failed with status: {response.StatusCode}");
 
                     response = new HttpResponseMessage(response.StatusCode)
                     {
@@ -220,7 +218,7 @@ namespace IntunePlugin.Lob
                 }
                 else
                 {
-                    Welrotec.PatchPublisher.Logging.Logging.Logger.Info($"Package approval successful with status: {response.StatusCode}");
+                    Logging.Logger.Info($"Package approval successful with status: {response.StatusCode}");
                 }
 
                 return response;
@@ -228,7 +226,7 @@ namespace IntunePlugin.Lob
             catch (HttpRequestException httpEx)
             {
                 var error = httpEx.Message;
-                Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"HTTP Request Exception: {error}");
+                Logging.Logger.Error($"HTTP Request Exception: {error}");
 
                 if (error.Contains("ResourceNotFound"))
                 {
@@ -247,7 +245,7 @@ namespace IntunePlugin.Lob
             }
             catch (ServiceException ex)
             {
-                Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"Graph API Exception: {ex.Message}");
+                Logging.Logger.Error($"Graph API Exception: {ex.Message}");
 
                 if (ex.Error != null && ex.Error.Code == "ResourceNotFound")
                 {
@@ -264,7 +262,7 @@ namespace IntunePlugin.Lob
             }
             catch (Exception ex)
             {
-                Welrotec.PatchPublisher.Logging.Logging.Logger.Error($"An error occurred: {ex.Message}");
+                Logging.Logger.Error($"An error occurred: {ex.Message}");
                 return new HttpResponseMessage(HttpStatusCode.InternalServerError)
                 {
                     Content = new StringContent($"An error occurred: {ex.Message}")

@@ -32,7 +32,7 @@ namespace IntunePlugin.PublishClient
             var authClient = new GraphApiAuthClient(WriteLog);
             var response = AsyncExecutor.RunSync(() => authClient.GetAccessTokenAsync(context));
             AuthResponse authResponse = response.Cast<AuthResponse>();
-            this.client = new GraphApiClient(authResponse?.AuthToken, new MessageContext(new ReportMessageCallBack(WriteLog)));
+            this.client = new GraphApiClient(authResponse?.AuthToken, new MessageContext(WriteLog));
             this.intuneDeploymentData = intuneDeploymentData;
         }
 
@@ -53,8 +53,7 @@ namespace IntunePlugin.PublishClient
         public HttpResponseMessage ApprovePackage(string appId, List<IntuneAssignmentsModel> assignmentConnectionsList)
         {
             Logging.Logger.Info("Started approving application to Intune server.");
-            var response = AsyncExecutor.RunSync(() => client.ApproveLobApplicationAsync(appId, assignmentConnectionsList));
-            return response;
+            return AsyncExecutor.RunSync(() => client.ApproveLobApplicationAsync(appId, assignmentConnectionsList));
         }
 
         private void WriteLog(string message)
