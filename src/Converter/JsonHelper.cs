@@ -27,7 +27,7 @@ namespace IntunePlugin.Converter
         {
             try
             {
-                return JsonHelper.GetJsonData<SvmData>(svmJson);
+                return JsonHelper.GetJsonData<SvmData>(svmJson) ?? new SvmData();
             }
             catch (Exception)
             {

@@ -139,7 +139,7 @@ namespace IntunePlugin.Lob
             await ExecuteWithTokenRefreshAsync(async () => await this.UpdateContentVersionAsync(application, createAppContext.CreateAppFunc, contentVersion.Id));
 
             //assign application groups
-            await ExecuteWithTokenRefreshAsync(async () => await this.AddAssignmentGroupsAsync(application, createAppContext, assignmentConnectionsList));
+            await this.AddAssignmentGroupsAsync(application, createAppContext, assignmentConnectionsList);
 
             //cleanup
             await PostPublishCleanup(createAppContext);
@@ -157,7 +157,7 @@ namespace IntunePlugin.Lob
                         Target = GetAssignmentTarget(assignmentConnection.GroupCategory, assignmentConnection.GroupId, assignmentConnection.GroupIncludeExclude),
                         Settings = null
                     };
-                    await AddMobileAppAssignmentAsync(application.Id, mobileAppAssignment);
+                    await ExecuteWithTokenRefreshAsync(async () => await AddMobileAppAssignmentAsync(application.Id, mobileAppAssignment));
                 }
             }
         }

@@ -7,8 +7,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using IntunePlugin.Authentication;
+using IntunePlugin.Converter;
 using IntunePlugin.GraphApi;
 using IntunePlugin.Lob;
+using IntunePlugin.Lob.Win32;
 using IntunePlugin.PublishClient;
 using Microsoft.Graph;
 using Newtonsoft.Json.Linq;
@@ -123,6 +125,33 @@ namespace IntunePlugin.Tests
             Assert.False(response.Success);
             Assert.Contains("A group assignment target needs a groupId.", response.ErrorMessage);
             Assert.DoesNotContain((await GetAsync("mobileApps"))["value"], a => (string)a["displayName"] == (string)svm["package_name"]);
+        }
+
+        [Fact]
+        public async Task PublishWhoseTokenExpiresBetweenAssignmentsAddsEachAssignmentOnce()
+        {
+            var token = await TokenAsync();
+            var assignmentsPosted = 0;
+            var graph = new GraphServiceClient(Constants.BaseUri, new DelegateAuthenticationProvider(request =>
+            {
+                var expired = request.RequestUri.AbsolutePath.EndsWith("/assignments") && ++assignmentsPosted == 2;
+                request.Headers.Authorization = new AuthenticationHeaderValue("bearer", expired ? "expired" : token);
+                return Task.FromResult(0);
+            }));
+            var svm = SvmDataConverterTests.SvmJson();
+            svm["package_name"] = "Token expired " + Guid.NewGuid();
+            var builder = new IntuneJsonBuilder(svm.ToString());
+            var assignments = new List<IntuneAssignmentsModel>
+            {
+                new IntuneAssignmentsModel { Intent = 1, GroupCategory = 1 },
+                new IntuneAssignmentsModel { Intent = 0, GroupCategory = 2 }
+            };
+
+            var response = (PublishAppResponse)await new Win32ApplicationPublisher(graph, new MessageContext(message => { }))
+                .CreateAsync(builder.GetIntuneJson(SvmDataConverterTests.SourceFile(), ".exe"), assignments, null, builder._svmData.ApplicationName, Settings());
+
+            Assert.True(response.Success, response.ErrorMessage);
+            Assert.Equal(2, (await GetAsync("mobileApps/" + response.AppId))["assignments"].Count());
         }
 
         [Fact]

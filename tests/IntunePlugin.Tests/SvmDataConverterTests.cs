@@ -69,6 +69,12 @@ namespace IntunePlugin.Tests
         }
 
         [Fact]
+        public void MalformedSvmJsonGivesEmptySvmData()
+        {
+            Assert.NotNull(new IntuneJsonBuilder("{ not json")._svmData);
+        }
+
+        [Fact]
         public void InstallCommandFollowsThePackageKind()
         {
             Assert.Equal("sps.exe /S", Convert(svm => svm.Remove("vpm_id")).InstallCommandLine);

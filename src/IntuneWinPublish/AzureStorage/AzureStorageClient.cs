@@ -60,7 +60,7 @@ namespace IntuneWinPublish.AzureStorage
             }
             catch (StorageException ex)
             {
-                throw new Exception("UploadLargeFileAsync method. " + ex.Message);
+                throw new Exception("UploadLargeFileAsync method. " + ex.Message, ex);
             }
         }
 
@@ -88,7 +88,7 @@ namespace IntuneWinPublish.AzureStorage
                     }
                     else
                     {
-                        throw new Exception(ex.Message);
+                        throw new Exception(ex.Message, ex);
                     }
                 }
             }
@@ -115,7 +115,7 @@ namespace IntuneWinPublish.AzureStorage
                     }
                     else
                     {
-                        throw new Exception(ex.Message);
+                        throw new Exception(ex.Message, ex);
                     }
                 }
             }
@@ -153,7 +153,7 @@ namespace IntuneWinPublish.AzureStorage
             // Keep reading data from the file until there is none left.           
             int blockSize = maxTransferLength;
 
-            while (blockSize == maxTransferLength)
+            while (blockSize == maxTransferLength && baseOffset < fileContent.Length)
             {
                 if (baseOffset + blockSize > fileContent.Length)
                 {

@@ -36,7 +36,7 @@ namespace IntunePlugin.Lob.Msix
             SetMandatoryProperties(msix);
             SetBasicProperties(msix);
 
-            msix.IdentityName = Path.GetFileNameWithoutExtension(SourceFile);
+            msix.IdentityName = IdentityName ?? Path.GetFileNameWithoutExtension(SourceFile);
             msix.IdentityVersion = IdentityVersion;
             msix.IsBundle = IsBundle;
             msix.ApplicableDeviceTypes = WindowsDeviceType.Desktop;
